@@ -142,6 +142,13 @@ namespace DynamicSite2Html
             this.tabWebMasterTool.Content = frameWebMasterTool;
             #endregion
 
+            #region 注册
+            Frame frameRegister = new Frame();
+            frameRegister.NavigationUIVisibility = NavigationUIVisibility.Hidden;
+            frameRegister.Content = new Register.pgRegister(this);
+            this.tabRegister.Content = frameRegister;
+            #endregion
+
             #region 帮助
             Frame frameHelp = new Frame();
             frameHelp.NavigationUIVisibility = NavigationUIVisibility.Hidden;

@@ -194,6 +194,7 @@ namespace DynamicSite2Html.Convert
                 WyTabItem ti = new WyTabItem();
                 // The item keeps its tab and container so a later click can focus the same tab.
                 item.ti = ti;
+                ti.CloseClick += delegate { pc.Quit(); };
                 item.tc = this.tabContainerConvert;
                 ti.Header = item.SiteName;
                 Frame f = new Frame();

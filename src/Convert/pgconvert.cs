@@ -9,9 +9,9 @@ using WyWpfCtrlLib;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Threading;
-using WY.ERL.Common;
-using WY.ERL;
-using WY.BLLFactory;
+using LANTANIA.ERL.Common;
+using LANTANIA.ERL;
+using LANTANIA.BLLFactory;
 namespace DynamicSite2Html.Convert
 {
     /// <summary>
@@ -159,6 +159,7 @@ namespace DynamicSite2Html.Convert
             //检查断点续传
             var PageToContinue = m_AllPages.GetOnePage();
             var UploadPageToContinue = m_AllPages.GetOneNoUploadPage();
+            _IsContinue = false;
             // A leftover page in either state counts as an unfinished job: one still waiting to be
             // processed or one not yet uploaded.
             if (PageToContinue != null || UploadPageToContinue != null)
@@ -263,7 +264,7 @@ namespace DynamicSite2Html.Convert
 
         private string UpdateRemoteHtmlPath(int SiteId, string RemoteHtmlPath)
         {
-            WY.IBLL.IBLLSiteInfo bllSiteInfo = BLLServiceProvider.GetBLLSiteInfo();
+            LANTANIA.IBLL.IBLLSiteInfo bllSiteInfo = BLLServiceProvider.GetBLLSiteInfo();
             QueryValue qv = new QueryValue();
             QueryValueInfo qvi = new QueryValueInfo(Site_SiteInfo.ColumnName.Id, SiteId);
             qv.Add(qvi);
