@@ -307,9 +307,11 @@ namespace WySite
                 while ((strLine = sr.ReadLine()) != null)
                 {
                     strLine = strLine.Trim().TrimEnd('/');
-                    if (strLine != string.Empty)
+                    strLine = strLine.Substring(strLine.LastIndexOf('/') + 1);
+                    // 有的服务器也列出 . 和 ..
+                    if (strLine != string.Empty && strLine != "." && strLine != "..")
                     {
-                        names.Add(strLine.Substring(strLine.LastIndexOf('/') + 1));
+                        names.Add(strLine);
                     }
                 }
             }
