@@ -153,6 +153,10 @@ namespace WySite
                 catch (Exception)
                 {
                     // 服务器不可用时照常继续，上传时各页面计为失败
+                    if (string.IsNullOrEmpty(strPath))
+                    {
+                        strPath = GetFreeName(new List<string>(), "html", string.Empty);
+                    }
                 }
                 InitRemoteHtmlPathCompleteEventArgs args = new InitRemoteHtmlPathCompleteEventArgs();
                 args.RemoteHtmlPath = strPath;
@@ -228,10 +232,12 @@ namespace WySite
             m_FileEvent.Set();
         }
 
+        /// <summary>
+        /// 每次转换用一个新的 FtpClient：准备远程目录时按下的取消也使上传结束
+        /// </summary>
         private void Send(AllLinkSql AllPages)
         {
             IsBusy = true;
-            m_Canceled = false;
             m_Context = SynchronizationContext.Current;
             Start(delegate()
             {

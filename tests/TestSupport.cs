@@ -155,6 +155,8 @@ namespace DynamicSite2Html.Tests
         public ProcessCompleteEventArgs Processed;
         public AllFileUploadCompleteEventArgs Uploaded;
         public int DeletedRemoteFiles;
+        // 远程目录准备中（InitRemoteHtmlPath 之后、其事件处理之前）在界面线程上调用，如在此时按下取消
+        public Action<ConvertRun> OnPreparing;
         // 转换结束（OnProcessComplete）和上传结束（OnAllFileUploadComplete）
         private readonly CountdownEvent done = new CountdownEvent(2);
         private readonly UiContext ui;
@@ -196,6 +198,7 @@ namespace DynamicSite2Html.Tests
                 fc.OnInitRemoteHtmlPathComplete += InitRemoteHtmlPathComplete;
                 fc.OnAllFileUploadComplete += (s, e) => { Uploaded = e; sc.CleanUp(); done.Signal(); };
                 fc.InitRemoteHtmlPath(si.RemoteHtmlPath, isContinue, AllLinkSql.Create(si.DbTableName).GetUploadedPageCount());
+                OnPreparing?.Invoke(this);
             });
             if (!done.Wait(TimeSpan.FromSeconds(120)) || ui.Error != null)
             {

@@ -52,14 +52,14 @@ namespace DynamicSite2Html.Tests
         /// <summary>
         /// 添加网站，如 pgAddSite
         /// </summary>
-        private Site_SiteInfo AddSite(TestSite s, string ftpAddress, string remoteSitePathAsLocal)
+        private Site_SiteInfo AddSite(TestSite s, string ftpAddress, string remoteSitePathAsLocal, string ftpUsername = "anonymous")
         {
             Site_SiteInfo ssi = new Site_SiteInfo();
             ssi.SiteName = "测试网站";
             ssi.Authority = s.Authority;
             ssi.HomePage = s.Root;
             ssi.FtpAddress = ftpAddress;
-            ssi.FtpUsername = "anonymous";
+            ssi.FtpUsername = ftpUsername;
             ssi.FtpPassword = "test@example.com";
             ssi.RemoteSitePathAsLocal = remoteSitePathAsLocal;
             ssi.LocalWorkPath = Path.Combine(work, "Dynamic");
@@ -155,6 +155,42 @@ namespace DynamicSite2Html.Tests
             Assert.Equal(site.Root + "index1.html", StaticUrl(ssi, string.Empty));
             Assert.Equal("站点原有的首页", File.ReadAllText(Path.Combine(ftpHome, "index.html")));
             Assert.Contains("href=\"" + StaticUrl(ssi, "a.php?id=1") + "\"", Encoding.UTF8.GetString(Uploaded(ftpHome, StaticUrl(ssi, string.Empty))));
+        }
+
+        [Fact]
+        public void Refused_ftp_login_makes_every_page_and_counts_each_upload_as_failed()
+        {
+            using TestFtpServer ftp = new TestFtpServer();
+            Site_SiteInfo ssi = AddSite(site, ftp.Address, string.Empty, "nobody");
+            ConvertRun run = new ConvertRun(ui);
+            run.Run(ssi.Id, false, false);
+
+            Assert.False(run.Processed.Canceled);
+            Assert.Equal(3, run.Processed.PageCount);
+            Assert.Equal((0, 3, false), (run.Uploaded.SuccessedCount, run.Uploaded.FailedCount, run.Uploaded.Canceled));
+            Assert.Equal("html", ConvertRun.GetSite(ssi.Id).RemoteHtmlPath);
+            Assert.Equal(3, Directory.GetFiles(ssi.LocalHtmlPath, "*.html", SearchOption.AllDirectories).Length);
+            Assert.Empty(Directory.GetFileSystemEntries(ftp.RootPath));
+        }
+
+        [Fact]
+        public void Cancel_while_the_remote_folder_is_prepared_ends_the_run_and_the_next_run_is_normal()
+        {
+            string ftpHome = Path.Combine(work, "ftproot");
+            Directory.CreateDirectory(ftpHome);
+            Site_SiteInfo ssi = AddSite(site, "127.0.0.1", ftpHome);
+            ConvertRun run = new ConvertRun(ui);
+            run.OnPreparing = r => r.DoCancel();
+            run.Run(ssi.Id, false, false);
+            Assert.True(run.Processed.Canceled);
+            Assert.True(run.Uploaded.Canceled);
+            Assert.Equal((0, 0), (run.sc.StartedPages, run.Processed.PageCount));
+
+            // 同一转换页再次开始（同一个 SiteConverter，新的 FtpClient）
+            run.OnPreparing = null;
+            run.Run(ssi.Id, false, false);
+            Assert.False(run.Processed.Canceled);
+            Assert.Equal((3, 0, false), (run.Uploaded.SuccessedCount, run.Uploaded.FailedCount, run.Uploaded.Canceled));
         }
 
         [Fact]
