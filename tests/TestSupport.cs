@@ -146,7 +146,7 @@ namespace DynamicSite2Html.Tests
 
     /// <summary>
     /// 一次转换，按 pgConvert 的调用顺序：InitRemoteHtmlPath → 其事件中 DeletePrevHomePage、GetAvailibleHomePage、
-    /// GetAllLink、SendOneFile → OnProcessComplete 时 HasRemainFiles = false 并 NotifyOneFile。处理程序都在界面线程上。
+    /// GetAllLink、SendOneFile → OnProcessComplete 时 HasRemainFiles = false 并 NotifyOneFile（中断时取消上传）。处理程序都在界面线程上。
     /// </summary>
     sealed class ConvertRun
     {
@@ -174,7 +174,11 @@ namespace DynamicSite2Html.Tests
             {
                 Processed = e;
                 done.Signal();
-                if (!e.Canceled)
+                if (e.Canceled)
+                {
+                    fc.Cancel();
+                }
+                else
                 {
                     fc.HasRemainFiles = false;
                     fc.NotifyOneFile();

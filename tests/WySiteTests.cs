@@ -194,6 +194,20 @@ namespace DynamicSite2Html.Tests
         }
 
         [Fact]
+        public void A_run_that_breaks_off_by_itself_reports_cancelled_and_ends_the_upload()
+        {
+            Site_SiteInfo ssi = AddSite(site, "127.0.0.1", work);
+            // 网站的工作目录不能创建：同名的文件已在
+            File.WriteAllText(ssi.LocalWorkPath, "x");
+            ConvertRun run = new ConvertRun(ui);
+            run.Run(ssi.Id, false, false);
+            Assert.True(run.Processed.Canceled);
+            Assert.Equal(0, run.sc.StartedPages);
+            Assert.True(run.Uploaded.Canceled);
+            Assert.False(run.sc.IsBusy || run.fc.IsBusy);
+        }
+
+        [Fact]
         public void Unregistered_site_is_limited_to_the_trial_pages()
         {
             // 一串相连的网页：p.php?n=0 → n=1 → … → n=119

@@ -254,7 +254,7 @@ namespace DynamicSite2Html.Convert
                 _StaticHomePage = this.si.PrevStaticHomePage;
             }
             //保存远程路径到数据库
-            UpdateRemoteHtmlPath(si.Id, e.RemoteHtmlPath); 
+            si.RemoteHtmlPath = UpdateRemoteHtmlPath(si.Id, e.RemoteHtmlPath);
             sc.GetAllLink(this.si.dbTableName, si.HomePage, _StaticHomePage, si.Authority, si.WorkPath, si.HtmlPath, e.RemoteHtmlPath,si.IsRegistered,_IsContinue);
             // Upload starts together with the crawl, so files are sent while pages are still being
             // generated.
@@ -304,10 +304,11 @@ namespace DynamicSite2Html.Convert
                     txtStaticHomePage.Text = ur.Segments[ur.Segments.Length - 1];
                 }
             }
-            // A cancelled run still shows the home page name, but the upload client is not
-            // notified and its icon is left as is.
+            // A cancelled or broken-off run still shows the home page name; the upload client is
+            // cancelled too, so it stops waiting for files, and its icon is left as is.
             if (e.Canceled)
             {
+                fc.Cancel();
                 lblConvertResult.Foreground = Brushes.Red;
                 lblConvertResult.Content = "已取消";
                 btnCancel.IsEnabled = sc.IsBusy || fc.IsBusy;

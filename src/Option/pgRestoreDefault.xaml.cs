@@ -49,8 +49,8 @@ namespace DynamicSite2Html.Option {
                         SiteConverter.ClearPath(new DirectoryInfo(siteinfo.LocalHtmlPath), true);
                     }
                     //删除空目录
-                    DirectoryInfo dirTmp = new DirectoryInfo(sLocalWorkPath + @"\" + siteinfo.Authority);
-                    // The folder named after the site's Authority is only removed once it is
+                    DirectoryInfo dirTmp = new DirectoryInfo(sLocalWorkPath + @"\" + siteinfo.Authority.Replace(':', '#'));
+                    // The folder named after the site's Authority (':' as '#') is only removed once it is
                     // empty, so kept HTML or other leftovers keep it in place.
                     if (dirTmp.Exists && dirTmp.GetFiles().Length == 0 && dirTmp.GetDirectories().Length == 0) {
                         dirTmp.Delete();

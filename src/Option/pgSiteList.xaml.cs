@@ -158,7 +158,7 @@ namespace DynamicSite2Html.Option
                     SiteConverter.ClearPath(new DirectoryInfo(si.HtmlPath), true);
 
                     string path = LANTANIA.BLLFactory.BLLServiceProvider.GetBLLOption().GetLocalWorkPath();
-                    DirectoryInfo dirAuthority = new DirectoryInfo(path + "\\" + si.Authority);                    
+                    DirectoryInfo dirAuthority = new DirectoryInfo(path + "\\" + si.Authority.Replace(':', '#'));                    
                     if (dirAuthority.Exists && dirAuthority.GetFiles().Length == 0 && dirAuthority.GetDirectories().Length == 0)
                     {
                         dirAuthority.Delete();
