@@ -210,8 +210,9 @@ namespace DynamicSite2Html
         /// <param name="e"></param>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // Exit is refused while a conversion runs, including exit from the tray menu.
-            if (this.FrameConverterPage.IsBusy())
+            // Exit is refused while a conversion runs, including exit from the tray menu. A window
+            // closed before it loaded (a second start) has no converter page and nothing running.
+            if (this.FrameConverterPage != null && this.FrameConverterPage.IsBusy())
             {
                 System.Windows.MessageBox.Show("还有未完成的任务，请在转换页面取消后再退出", "提示信息", MessageBoxButton.OK, MessageBoxImage.Information);
                 e.Cancel = true;
