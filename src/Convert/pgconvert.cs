@@ -418,6 +418,12 @@ namespace DynamicSite2Html.Convert
 
         private void TestFtp_Click(object sender, RoutedEventArgs e)
         {
+            // The running job's client must not be replaced, so this test is refused like a new run.
+            if (IsBusy)
+            {
+                MessageBox.Show("有任务正在进行中，请在当前任务结束后再操作。");
+                return;
+            }
             m_AllPages.Open();
             BitmapImage b = new BitmapImage(new Uri("/images/clock.ico", UriKind.Relative));
 
