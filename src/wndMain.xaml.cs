@@ -222,10 +222,10 @@ namespace DynamicSite2Html
             //恢复系统信号灯
             try
             {
-                // Closing this handle drops this process's reference. Once no process holds the
-                // named semaphore it is gone, and the next start passes the check in
-                // Window_Initialized.
-                this.sem = Semaphore.OpenExisting(SEMAPHONE_NAME);
+                // Closing the handle kept since Window_Initialized drops this process's reference.
+                // Once no process holds the named semaphore it is gone, and the next start passes
+                // the check in Window_Initialized.
+                this.sem = this.sem ?? Semaphore.OpenExisting(SEMAPHONE_NAME);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -293,13 +293,13 @@ namespace DynamicSite2Html
         //两种方式混用，在程序的开启或结束时释放信号灯
         private void Window_Initialized(object sender, EventArgs e)
         {
-            //检查进程是否存在
+            //检查进程是否存在（当前进程除外）
             Process[] proAll = Process.GetProcesses();
             Process procurrent = Process.GetCurrentProcess();
             bool bFind = false;
             foreach (Process item in proAll)
             {
-                if (item.ProcessName == procurrent.ProcessName)
+                if (item.ProcessName == procurrent.ProcessName && item.Id != procurrent.Id)
                 {
                     bFind = true;
                     break;
