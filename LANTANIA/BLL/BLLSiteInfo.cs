@@ -72,15 +72,22 @@ namespace LANTANIA.BLL
 
         public OperationResult Delete(QueryValue Where)
         {
-            foreach (Site_SiteInfo si in GetSiteInfoList(0, 0, Where, null, null))
+            try
             {
-                if (si.DbTableName != string.Empty)
+                foreach (Site_SiteInfo si in GetSiteInfoList(0, 0, Where, null, null))
                 {
-                    SqliteHelper.Execute("DROP TABLE IF EXISTS \"" + si.DbTableName + "\"");
+                    if (si.DbTableName != string.Empty)
+                    {
+                        SqliteHelper.Execute("DROP TABLE IF EXISTS \"" + si.DbTableName + "\"");
+                    }
                 }
+                SqliteHelper.Delete("Site_SiteInfo", Where);
+                return new OperationResult(true, string.Empty);
             }
-            SqliteHelper.Delete("Site_SiteInfo", Where);
-            return new OperationResult(true, string.Empty);
+            catch (SqliteException ex)
+            {
+                return new OperationResult(false, "删除网站失败：" + ex.Message);
+            }
         }
         #endregion
 

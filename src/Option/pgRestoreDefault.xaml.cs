@@ -68,9 +68,14 @@ namespace DynamicSite2Html.Option {
             #region 清空网站列表
             // Must stay after the folder loop above, which needs the site entries to find their
             // folders.
-            BLLServiceProvider.GetBLLSiteInfo().Delete(null);
-            lblDelSites.Foreground = Brushes.Green;
-            lblDelSites.Content = "删除所有网站成功";
+            LANTANIA.ERL.Common.OperationResult opResDel = BLLServiceProvider.GetBLLSiteInfo().Delete(null);
+            if (opResDel.bStatus) {
+                lblDelSites.Foreground = Brushes.Green;
+                lblDelSites.Content = "删除所有网站成功";
+            } else {
+                lblDelSites.Foreground = Brushes.Red;
+                lblDelSites.Content = "删除所有网站失败";
+            }
             #endregion
         }
     }
