@@ -95,22 +95,23 @@ namespace DynamicSite2Html.Option
 
             try
             {
-                // Invalid path characters make this throw, and the catch below reports it as an
-                // invalid directory name.
+                // Invalid path characters make this throw, and the catch below reports it with the
+                // exception's message.
                 DirectoryInfo di = new DirectoryInfo(txtChangeLocalDirectory.Text);
-
-                if (!di.Exists)
-                {
-                    di.Create();
-                }
 
                 // The check uses FullName, the absolute path that gets stored. A short relative
                 // entry can exceed the limit once it is expanded against the current directory.
+                // It comes before the folder is made, so a refused path leaves no folder behind.
                 if (di.FullName.Length > MaxLocalWorkPathLength)
                 {
                     lblOperationStatus.Foreground = Brushes.Red;
                     lblOperationStatus.Content = "目录名的长度大于" + MaxLocalWorkPathLength.ToString() + "个字符";
                     return;
+                }
+
+                if (!di.Exists)
+                {
+                    di.Create();
                 }
 
                 //写入数据库数据
@@ -127,12 +128,12 @@ namespace DynamicSite2Html.Option
                     lblOperationStatus.Content = "更改本地工作目录失败！";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any exception from creating the directory or saving the path ends here with the
-                // same message.
+                // Any exception from creating the directory or saving the path ends here, and its
+                // own message tells the cause (an invalid name, a denied folder, a failed save).
                 lblOperationStatus.Foreground = Brushes.Red;
-                lblOperationStatus.Content = "无效目录名";
+                lblOperationStatus.Content = "更改本地工作目录失败：" + ex.Message;
             }
             
                       
