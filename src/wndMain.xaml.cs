@@ -28,7 +28,7 @@ namespace DynamicSite2Html
         /// <summary>
         /// Name of the system-wide semaphore that marks a running instance.
         /// </summary>
-        private readonly String SEMAPHONE_NAME = "静态网页转换器信号灯";
+        private readonly String SEMAPHORE_NAME = "静态网页转换器信号灯";
         #endregion
 
         #region 公共变量
@@ -225,7 +225,7 @@ namespace DynamicSite2Html
                 // Closing the handle kept since Window_Initialized drops this process's reference.
                 // Once no process holds the named semaphore it is gone, and the next start passes
                 // the check in Window_Initialized.
-                this.sem = this.sem ?? Semaphore.OpenExisting(SEMAPHONE_NAME);
+                this.sem = this.sem ?? Semaphore.OpenExisting(SEMAPHORE_NAME);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -309,7 +309,7 @@ namespace DynamicSite2Html
             //检查信号灯是否已释放
             try
             {
-                this.sem = Semaphore.OpenExisting(SEMAPHONE_NAME);
+                this.sem = Semaphore.OpenExisting(SEMAPHORE_NAME);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -327,7 +327,7 @@ namespace DynamicSite2Html
             {
                 // This instance creates the semaphore and keeps the handle in sem until
                 // Window_Closing.
-                this.sem = new Semaphore(1, 1, SEMAPHONE_NAME);
+                this.sem = new Semaphore(1, 1, SEMAPHORE_NAME);
                 return;
             }
         }
