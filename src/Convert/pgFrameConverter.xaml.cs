@@ -152,7 +152,7 @@ namespace DynamicSite2Html.Convert
                 si = o as SiteItem;
                 if (si.Id == SiteId)
                 {
-                    bResult = !(si.ConvertPage == null);
+                    bResult = si.ConvertPage != null;
                     break;
                 }
             }

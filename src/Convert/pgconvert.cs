@@ -130,7 +130,7 @@ namespace DynamicSite2Html.Convert
         {
             // A new run is refused while either the converter or the FTP client is busy, because
             // both are shared fields of this page.
-            if ((sc.IsBusy || fc.IsBusy))
+            if (sc.IsBusy || fc.IsBusy)
             {
                 MessageBox.Show("有任务正在进行中，请在当前任务结束后再操作。");
                 return;

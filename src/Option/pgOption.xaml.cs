@@ -91,9 +91,9 @@ namespace DynamicSite2Html.Option
         private void ChangeFocus(System.Windows.Shapes.Ellipse ActiveEll)
         {
             SolidColorBrush UnactiveBrush = 
-                new SolidColorBrush(Color.FromRgb((byte)66, (byte)161, (byte)226));
+                new SolidColorBrush(Color.FromRgb(66, 161, 226));
             SolidColorBrush ActiveBrush = 
-                new SolidColorBrush(Color.FromRgb((byte)252, (byte)150, (byte)54));
+                new SolidColorBrush(Color.FromRgb(252, 150, 54));
 
             ellSysPwd.Fill = UnactiveBrush;
             ellAddSite.Fill = UnactiveBrush;

@@ -58,7 +58,7 @@ namespace DynamicSite2Html.Option
 
             }
 
-            decimal tempMoney = new decimal(0);
+            decimal tempMoney;
             // A failed parse and zero are both rejected, but negative amounts pass this check.
             if (!decimal.TryParse(txtMoney.Text, out tempMoney) || tempMoney == 0)
             {

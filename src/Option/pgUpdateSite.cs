@@ -325,7 +325,7 @@ namespace DynamicSite2Html.Option
                 // With no host frame, the page stays open after a successful save.
                 if (parent != null)
                 {
-                    parent.Content = (new pgSiteList(parent, MainWindow));
+                    parent.Content = new pgSiteList(parent, MainWindow);
                 }
             }
         }
